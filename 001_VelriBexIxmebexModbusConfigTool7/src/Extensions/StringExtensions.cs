@@ -16,7 +16,7 @@ public static class StringExtensions
     /// </param>
     /// <returns>The snake case-converted string.</returns>
     /// <exception cref="System.ArgumentNullException"><paramref name="value" /> is <see langword="null" /> (<b>Nothing</b> in Visual Basic)</exception>
-    public static string ConvertToSnakeCase(this string value, bool allowLeadingDigit)
+    public static string ConvertToSnakeCase(this string value, bool allowLeadingDigit = false)
     {
         ArgumentChecker.CheckNull(value, "value");
         // Outer whitespace is trimmed first so it doesn't turn into leading or trailing

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using VelriBex.Ixmebex.ModbusConfigTool716.Processors.Devices;
+using Parameter = Knx.Ets.Sdk.Product.Parameter;
 
 namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
 {

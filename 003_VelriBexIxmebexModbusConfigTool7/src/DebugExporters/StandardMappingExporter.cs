@@ -12,6 +12,7 @@ using System.Threading;
 using System.Xml;
 using VelriBex.Ixmebex.ModbusConfigTool716.Core.Extensions;
 using VelriBex.Ixmebex.ModbusConfigTool716.Processors.Devices;
+using Parameter = Knx.Ets.Sdk.Product.Parameter;
 
 namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
 {

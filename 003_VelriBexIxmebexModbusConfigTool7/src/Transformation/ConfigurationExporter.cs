@@ -104,7 +104,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
       element.RemoveAttribute("baseIndexType");
 
       // Map
-      element.ParentNode.Rename(setterMapping.MappedElementName);
+      ((XmlElement)element.ParentNode).Rename(setterMapping.MappedElementName);
 
       // Rewrite offset ids to one-based or remove unnessary entity
       if (element.HasAttribute("offsetSettingsIndex"))

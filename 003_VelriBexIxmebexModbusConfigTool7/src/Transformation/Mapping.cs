@@ -120,7 +120,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
             return value;
         }
 
-        public Value GetValue(string mappedElementName, IDictionary<string, string> context, int? offsetSettingsIndex = null)
+        public Value GetValue(string mappedElementName, IDictionary<string, string> context = null, int? offsetSettingsIndex = null)
         {
             ArgumentChecker.CheckStringNullOrEmpty(mappedElementName, "mappedElementName");
 
@@ -155,7 +155,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
                 // {Mode:"2", Unit:"C"} matches, while {Mode:"3"} or a context without Unit does
                 // not.
                 foreach (KeyValuePair<string, string[]> contextPair in value.ContextMapping)
-                    isContextMatching &= context.ContainsKey(contextPair.Key) && Array.IndexOf(contextPair.Value, context[contextPair.Key]) > -1;
+                    isContextMatching &= context != null && context.ContainsKey(contextPair.Key) && Array.IndexOf(contextPair.Value, context[contextPair.Key]) > -1;
 
                 if (isContextMatching)
                     return value;

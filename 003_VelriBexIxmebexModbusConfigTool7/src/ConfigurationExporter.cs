@@ -210,6 +210,10 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors
                 if (offsetSettingsIndex != currentOffsetSettingsIndex)
                 {
                     currentOffsetSettingsIndex = offsetSettingsIndex;
+                    // The mapping clears the base index type at every offset settings setter, so
+                    // the next parameter always gets a base index setter of its own.
+                    currentBaseIndexType = null;
+                    currentBaseIndex = null;
                     // The setter is appended before the parameter element, so the importer sees
                     // the new settings before the parameter that needs them.
                     XmlElement indexSetterElement = (XmlElement)folderElement.AppendChild(folderElement.OwnerDocument.CreateElement(ElementNames.Setter));

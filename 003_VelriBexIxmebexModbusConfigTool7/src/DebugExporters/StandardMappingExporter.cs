@@ -340,7 +340,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
                         if (!contexts.ContainsKey(parameter.Id))
                             contexts.Add(parameter.Id, new List<String>());
 
-                        String symbolicValues = String.Join(",", enumerations.Select(x => x.Text.ConvertToSnakeCase(false)));
+                        String symbolicValues = String.Join(",", enumerations.Select(x => x.Text.ConvertToSnakeCase(true)));
                         contexts[parameter.Id].Add(refParameterRef.Text.ConvertToSnakeCase(false) + "=" + symbolicValues);
                     }
                 }

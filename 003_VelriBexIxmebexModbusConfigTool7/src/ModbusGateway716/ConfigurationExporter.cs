@@ -181,7 +181,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway716
             /// <summary>
             /// The XPath selector pattern that will select all empty data points pages.
             /// </summary>
-            public const string AllEmptyDataPointsPages = "//dataPointsPage[count(./*) = 2 and description_for_this_page = '']";
+            public const string AllEmptyDataPointsPages = "//dataPointsPage[count(./*) = 2 and description_for_this_page/@value = '']";
             /// <summary>
             /// The XPath selector pattern that will select all modbus settings slaves.
             /// </summary>

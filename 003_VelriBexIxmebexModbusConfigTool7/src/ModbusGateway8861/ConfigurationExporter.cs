@@ -99,7 +99,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway8861
       /// <summary>
       /// Matches pages with exactly two children and an empty description.
       /// </summary>
-      public const string AllEmptyDataPointsPages = "//dataPointsPage[count(./*) = 2 and description_for_this_page = '']";
+      public const string AllEmptyDataPointsPages = "//dataPointsPage[count(./*) = 2 and description_for_this_page/@value = '']";
       public const string ModbusSettingsSlaves = "modbus_settings/*[starts-with(name(), 'slave_')]";
     }
   }

@@ -76,8 +76,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation.Json
             {
               XmlElement valueElement = (XmlElement)element.AppendChild(importDocument.CreateElement(propertyName));
               // Convert.ToString turns a JSON null into an empty value, and true into "True".
-              // Invariant culture keeps "1.5" with a dot.
-              valueElement.SetAttribute("value", Convert.ToString(jsonReader.Value, CultureInfo.InvariantCulture));
+              // Derived importers may convert the value first.
+              ConvertAndSetValueAttribute(valueElement, jsonReader.Value);
               propertyName = null;
             }
           }

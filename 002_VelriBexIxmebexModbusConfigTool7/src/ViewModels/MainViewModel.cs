@@ -471,7 +471,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.App.UI.ViewModels
                 {
                     logger?.Warn(e.Message);
                 }
-                else if (e.InformationLevel == InformationLevel.Information)
+                else if (e.InformationLevel == InformationLevel.Default)
                 {
                     logger?.Info(e.Message);
                 }

@@ -43,7 +43,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Tests
       JObject json = Sample.Export8861(device);
       json["general_settings"]["heartbeat"] = 45;
       json["dataPointsSection"]["dataPointsPages"][0]["dataPoints"][1]["time_telegram_rate"] = "10_s";
-      ((JObject)json).Remove("modbus_settings");
+      json.Remove("modbus_settings");
 
       Sample.Run(stream => new Processors.ModbusGateway8861.ConfigurationImporter(new DeviceService(device), stream), Sample.EditorText(json.ToString()));
 
@@ -57,7 +57,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Tests
     {
       var device = Sample.Load(Sample.Gateway8861);
       JObject json = Sample.Export8861(device);
-      ((JObject)json).Remove("modbus_settings");
+      json.Remove("modbus_settings");
 
       Sample.Run(stream => new Processors.ModbusGateway8861.ConfigurationImporter(new DeviceService(device), stream) { RestoreParameterDefaultValues = true },
         Sample.EditorText(json.ToString()));

@@ -46,6 +46,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Tests
 
       Assert.Equal("<root><first /><new value=\"1\"><child /></new><last /></root>", document.OuterXml);
       Assert.Same(renamed, document.DocumentElement.ChildNodes[1]);
+      Assert.Same(document.DocumentElement.Rename("top"), document.DocumentElement);
+      Assert.Equal("<top><first /><new value=\"1\"><child /></new><last /></top>", document.OuterXml);
     }
 
     [Fact]

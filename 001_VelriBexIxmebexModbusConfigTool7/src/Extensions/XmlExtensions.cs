@@ -175,9 +175,9 @@ public static class XmlExtensions
             return element;
         }
 
-        // The element must have a parent; the new element is created in the same document so nodes
-        // can be moved into it.
-        var renamedElement = element.ParentNode.OwnerDocument.CreateElement(newName);
+        // The element must have a parent (the document itself for the root element); the new element
+        // is created in the same document so nodes can be moved into it.
+        var renamedElement = element.OwnerDocument.CreateElement(newName);
         // Attributes are copied into a list first because appending one to another element removes
         // it from this live collection, which would break the enumeration.
         var attributes = new List<XmlAttribute>();

@@ -359,8 +359,17 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.App.UI.ViewModels
 
             if (openFileDialog.ShowDialog(DataStore.EtsOwnerWindow) == true)
             {
-                JsonConfiguration = File.ReadAllText(openFileDialog.FileName, Encoding.UTF8);
-                SetUsedFileFormat(openFileDialog.FileName);
+                try
+                {
+                    JsonConfiguration = File.ReadAllText(openFileDialog.FileName, Encoding.UTF8);
+                    SetUsedFileFormat(openFileDialog.FileName);
+                }
+                catch (Exception ex)
+                {
+                    // An empty or malformed .json file has no format to pick; the text stays in the
+                    // editor and the error is shown instead of escaping the command.
+                    MessagePresenter.Error(ex.Message);
+                }
             }
         }
 

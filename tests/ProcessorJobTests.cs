@@ -44,6 +44,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Tests
       json["general_settings"]["heartbeat"] = 45;
       json["dataPointsSection"]["dataPointsPages"][0]["dataPoints"][1]["time_telegram_rate"] = "10_s";
       json.Remove("modbus_settings");
+      // An array of plain values is read as array items.
+      json["notes"] = new JArray(1, 2);
 
       Sample.Run(stream => new Processors.ModbusGateway8861.ConfigurationImporter(new DeviceService(device), stream), Sample.EditorText(json.ToString()));
 
@@ -144,6 +146,16 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Tests
       Assert.Equal("time_telegram_rate=1_s,10_s", minimumChange.GetAttribute("Context"));
       // Read-only parameters get no value mapping.
       Assert.Null(mapping.SelectSingleNode("/Mapping/Values/AbsoluteValue[@Index='4']"));
+
+      // A default branch, which has no test, adds no context entry.
+      var withDefaultBranch = Sample.LoadFromText(@"<Device Product='Test' ApplicationProgram='Test'>
+  <ParameterTypes><ParameterType Name='PT-YesNo'><Enumeration Text='No' Value='0' /><Enumeration Text='Yes' Value='1' /></ParameterType></ParameterTypes>
+  <Parameters><Parameter Index='0' Id='P-0' Text='Mode' Type='PT-YesNo' Default='0' /><Parameter Index='1' Id='P-1' Text='Level' Default='0' /></Parameters>
+  <Dynamic><ChannelIndependentBlock><ParameterBlock Name='Block' Text='Block'><ParameterRefRef RefId='P-0' />
+    <choose ParamRefId='P-0'><when test='0' /><when default='true'><ParameterRefRef RefId='P-1' /></when></choose></ParameterBlock></ChannelIndependentBlock></Dynamic>
+</Device>");
+      mapping.LoadXml(Sample.Run(stream => new StandardMappingExporter(new DeviceService(withDefaultBranch), stream, null)));
+      Assert.Equal("", mapping.SelectSingleNode("/Mapping/Values/AbsoluteValue[@Index='1']/@Context").Value);
     }
 
     [Fact]

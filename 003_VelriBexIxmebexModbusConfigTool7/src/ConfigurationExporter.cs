@@ -94,9 +94,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors
                 }
 
                 // ChildNodes can also hold comments, text and other element types. Only
-                // ParameterBlock elements are processed, and the cast assumes every child is an
-                // element.
-                foreach (XmlElement parameterBlock in channel.ChildNodes)
+                // ParameterBlock elements are processed, so other nodes are passed over here.
+                foreach (XmlElement parameterBlock in channel.ChildNodes.OfType<XmlElement>())
                 {
                     CancellationToken.ThrowIfCancellationRequested();
 

@@ -442,6 +442,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors
                 // Disposing the processor also disposes the stream passed in, so the caller must
                 // not use it afterwards.
                 Stream.Dispose();
+                DeviceService.BeforeReadParameters -= DeviceServiceBeforeReadParametersEventHandler;
+                DeviceService.AfterReadParameters -= DeviceServiceAfterReadParametersEventHandler;
             }
         }
     }

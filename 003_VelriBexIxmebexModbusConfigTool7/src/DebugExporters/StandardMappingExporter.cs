@@ -263,7 +263,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
             XmlElement parentElement1 = conditionParameterRefRef.ParentNode as XmlElement;
             XmlElement parentElement2 = parentElement1.ParentNode as XmlElement;
 
-            String test = parentElement1.GetAttributeValue("test");
+            // A default branch has no test, and so adds no entry of its own.
+            String test = parentElement1.GetAttribute("test");
             String paramRefIdAttribute = parentElement2.GetAttributeValue("ParamRefId");
             // Assumes the choosing parameter is among the device's instance refs; FirstOrDefault
             // returns null otherwise and the next line would throw.
@@ -272,7 +273,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
             ParameterType refParameterType = refParameterRef.Parameter.ParameterType;
             Func<TypeRestrictionEnumeration, Boolean> predicate = null;
 
-            if (refParameterType is ParameterTypeRestriction refParameterTypeRestriction)
+            if (refParameterType is ParameterTypeRestriction refParameterTypeRestriction && !String.IsNullOrEmpty(test))
             {
                 // Two-character operators are tested before their one-character prefixes,
                 // otherwise ">=" would be taken as ">" and its value would keep the "=".

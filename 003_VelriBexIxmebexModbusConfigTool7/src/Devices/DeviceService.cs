@@ -126,7 +126,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Devices
 
       OnBeforeReadParameters();
 
-      parameters = new List<Parameter>();
+      var readParameters = new List<Parameter>();
       parameterReferenceIdMapping = new Dictionary<string, Parameter>();
       parameterInstanceReferenceMapping = new Dictionary<Parameter, ParameterInstanceRef>();
       // Index is the position in ParameterInstanceRefs, which GetParameter(int) relies on.
@@ -138,13 +138,15 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Devices
         // member.
         Parameter parameter = new Parameter(index, parameterReference.Id, parameterReference.Parameter.Text.ConvertToSnakeCase(),
           parameterReference.Parameter.Value.GetType(), (AccessType)Enum.Parse(typeof(AccessType), parameterReference.Access.ToString(), true));
-        parameters.Add(parameter);
+        readParameters.Add(parameter);
         // With a duplicate ReferenceId, the later parameter wins the lookup, but both stay in the
         // list.
         parameterReferenceIdMapping[parameter.ReferenceId] = parameter;
         parameterInstanceReferenceMapping[parameter] = parameterInstanceReference; 
         index++;
       }
+      // Set only once every parameter has been read, so a failure leaves no partial cache behind.
+      parameters = readParameters;
       
       OnAfterReadParameters();
     }

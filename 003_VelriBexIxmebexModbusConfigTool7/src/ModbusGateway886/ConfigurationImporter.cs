@@ -104,7 +104,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway886
             {
                 // Data points are grouped by rounding id divided by the block object count up, so
                 // with a count of 10, ids 1 to 10 fall on page 1 and 11 to 20 on page 2.
-                foreach (var pageAndIndex in dataPoints.Cast<JObject>().GroupBy(x => (int)Math.Ceiling((double)x.GetValue("id") / Common.OffsetSettings[0].BlockObjectCount)).ToDictionary(k => k.Key, v => v.ToList()))
+                foreach (var pageAndIndex in dataPoints.Cast<JObject>().GroupBy(x => (int)Math.Ceiling((double)x.GetValue("id") / this.OffsetSettings[0].BlockObjectCount)).ToDictionary(k => k.Key, v => v.ToList()))
                 {
                     var dataPointsOfPage = new JArray();
                     foreach (var dataPoint in pageAndIndex.Value)
@@ -203,12 +203,12 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway886
         /// <param name="value">The value.</param>
         protected override void ConvertAndSetValueAttribute(XmlElement valueElement, object value)
         {
-            Mapping.Value valueMapping = Common.Mapping.GetValue(valueElement.Name);
+            Mapping.Value valueMapping = this.Mapping.GetValue(valueElement.Name);
             if (valueMapping == null)
             {
                 // When the name is not a mapping name, mappings whose mapped name equals it are
                 // tried; an ambiguous match is resolved from the enclosing setter.
-                var potentialMappings = Common.Mapping.GetValue(x => x.MappedElementName == valueElement.Name);
+                var potentialMappings = this.Mapping.GetValue(x => x.MappedElementName == valueElement.Name);
                 if (potentialMappings.Count == 1)
                 {
                     valueMapping = potentialMappings[0];
@@ -222,8 +222,9 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway886
                     int i = 0;
                     do
                     {
-                        // The walk up the ancestors stops with an error after about ten levels.
-                        if (i++ > 10 /* MaxLoopCounter */)
+                        // The walk up the ancestors stops with an error after about ten levels, or
+                        // at the document node when no ancestor has an index.
+                        if (i++ > 10 /* MaxLoopCounter */ || parentNode.ParentNode == null)
                         {
                             throw new ArgumentException("Could not find mapping for value " + valueElement.Name);
                         }
@@ -236,8 +237,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway886
                             {
                                 parentNode = parentNode.ParentNode;
                             }
-                            Mapping.Setter setterMapping = Common.Mapping.GetSetter(parentNode.Name, false);
-                            valueMapping = Common.Mapping.GetValue(valueElement.Name, null, setterMapping.OffsetSettingsIndex);
+                            Mapping.Setter setterMapping = this.Mapping.GetSetter(parentNode.Name, false);
+                            valueMapping = this.Mapping.GetValue(valueElement.Name, null, setterMapping.OffsetSettingsIndex);
                             break;
                         }
                     }

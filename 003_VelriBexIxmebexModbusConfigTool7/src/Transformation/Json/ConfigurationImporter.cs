@@ -44,7 +44,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation.Json
       // Reads from the start whatever the current position is. The stream must be seekable.
       Stream.Seek(0, SeekOrigin.Begin);
       using (StreamReader reader = new StreamReader(Stream, Encoding.UTF8, true, DefaultBufferSize, true))
-      using (JsonTextReader jsonReader = new JsonTextReader(reader))
+      using (JsonTextReader jsonReader = new JsonTextReader(reader) { DateParseHandling = DateParseHandling.None })
       {
         string propertyName = null;
         XmlElement element = null;
@@ -74,7 +74,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation.Json
               element = element.ParentNode as XmlElement;
             else
             {
-              XmlElement valueElement = (XmlElement)element.AppendChild(importDocument.CreateElement(propertyName));
+              // Plain values without a property name are array items, named like the objects above.
+              XmlElement valueElement = (XmlElement)element.AppendChild(importDocument.CreateElement(string.IsNullOrEmpty(propertyName) ? "__array_item" : propertyName));
               // Convert.ToString turns a JSON null into an empty value, and true into "True".
               // Derived importers may convert the value first.
               ConvertAndSetValueAttribute(valueElement, jsonReader.Value);

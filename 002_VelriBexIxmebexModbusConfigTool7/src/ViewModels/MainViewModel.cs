@@ -366,8 +366,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.App.UI.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    // An empty or malformed .json file has no format to pick; the text stays in the
-                    // editor and the error is shown instead of escaping the command.
+                    // A file that can't be read, or an empty or malformed .json file, shows the error
+                    // instead of escaping the command; text already read stays in the editor.
                     MessagePresenter.Error(ex.Message);
                 }
             }

@@ -130,8 +130,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
             iteratorIndex = -1;
             HashSet<String> exportedValueMappings = new HashSet<String>();
 
-            // A typed sequence for the LINQ lookups in Sumtingwong, created once rather than per
-            // parameter.
+            // A typed sequence for the LINQ lookups in AddConditionContexts, created once rather than
+            // per parameter.
             IEnumerable<ParameterInstanceRef> parameterInstanceRefsAsIEnumerable = parameterInstanceRefs.Cast<ParameterInstanceRef>();
 
             foreach (ParameterInstanceRef parameterInstanceRef in parameterInstanceRefs)
@@ -226,7 +226,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
 
                 foreach (XmlNode conditionParameterRefRef in conditionParameterRefRefs)
                 {
-                    Sumtingwong(conditionParameterRefRef, parameterInstanceRefsAsIEnumerable, contexts, parameter);
+                    AddConditionContexts(conditionParameterRefRef, parameterInstanceRefsAsIEnumerable, contexts, parameter);
                 }
 
                 // Each condition contributes one "name=values" entry, joined with ";" into the
@@ -258,14 +258,14 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
         /// parameter, then recurses through enclosing when elements so nested conditions all
         /// contribute.
         /// </summary>
-        private void Sumtingwong(XmlNode conditionParameterRefRef, IEnumerable<ParameterInstanceRef> parameterInstanceRefsAsIEnumerable, Dictionary<String, List<String>> contexts, Parameter parameter)
+        private void AddConditionContexts(XmlNode conditionParameterRefRef, IEnumerable<ParameterInstanceRef> parameterInstanceRefsAsIEnumerable, Dictionary<String, List<String>> contexts, Parameter parameter)
         {
-            XmlElement parentElement1 = conditionParameterRefRef.ParentNode as XmlElement;
-            XmlElement parentElement2 = parentElement1.ParentNode as XmlElement;
+            XmlElement conditionElement = conditionParameterRefRef.ParentNode as XmlElement;
+            XmlElement selectorElement = conditionElement.ParentNode as XmlElement;
 
             // A default branch has no test, and so adds no entry of its own.
-            String test = parentElement1.GetAttribute("test");
-            String paramRefIdAttribute = parentElement2.GetAttributeValue("ParamRefId");
+            String test = conditionElement.GetAttribute("test");
+            String paramRefIdAttribute = selectorElement.GetAttributeValue("ParamRefId");
             // Assumes the choosing parameter is among the device's instance refs; FirstOrDefault
             // returns null otherwise and the next line would throw.
             ParameterInstanceRef refParameterInstanceRef = parameterInstanceRefsAsIEnumerable.Where(x => x.ParameterRef.Id == paramRefIdAttribute).FirstOrDefault();
@@ -282,7 +282,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
                     test = test.Remove(0, 2).Trim();
 
                     UInt32 numericalTestValue = Convert.ToUInt32(test, CultureInfo.InvariantCulture);
-                    predicate = new Func<TypeRestrictionEnumeration, bool>(x => x.Value >= numericalTestValue);
+                    predicate = x => x.Value >= numericalTestValue;
                 }
 
                 else if (test.StartsWith(">"))
@@ -290,7 +290,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
                     test = test.Remove(0, 1).Trim();
 
                     UInt32 numericalTestValue = Convert.ToUInt32(test, CultureInfo.InvariantCulture);
-                    predicate = new Func<TypeRestrictionEnumeration, bool>(x => x.Value > numericalTestValue);
+                    predicate = x => x.Value > numericalTestValue;
                 }
 
                 else if (test.StartsWith("<="))
@@ -298,7 +298,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
                     test = test.Remove(0, 2).Trim();
 
                     UInt32 numericalTestValue = Convert.ToUInt32(test, CultureInfo.InvariantCulture);
-                    predicate = new Func<TypeRestrictionEnumeration, bool>(x => x.Value <= numericalTestValue);
+                    predicate = x => x.Value <= numericalTestValue;
                 }
 
                 else if (test.StartsWith("<"))
@@ -306,7 +306,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
                     test = test.Remove(0, 1).Trim();
 
                     UInt32 numericalTestValue = Convert.ToUInt32(test, CultureInfo.InvariantCulture);
-                    predicate = new Func<TypeRestrictionEnumeration, bool>(x => x.Value < numericalTestValue);
+                    predicate = x => x.Value < numericalTestValue;
                 }
 
                 else if (test.StartsWith("!="))
@@ -314,7 +314,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
                     test = test.Remove(0, 2).Trim();
 
                     UInt32 numericalTestValue = Convert.ToUInt32(test, CultureInfo.InvariantCulture);
-                    predicate = new Func<TypeRestrictionEnumeration, bool>(x => x.Value != numericalTestValue);
+                    predicate = x => x.Value != numericalTestValue;
                 }
 
                 else
@@ -326,7 +326,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
 
                     // Any non-numeric token makes Convert.ToUInt32 throw a FormatException.
                     UInt32[] values = Array.ConvertAll(test.Split(' '), x => Convert.ToUInt32(x.Trim(), CultureInfo.InvariantCulture));
-                    predicate = new Func<TypeRestrictionEnumeration, bool>(x => values.Contains(x.Value));
+                    predicate = x => values.Contains(x.Value);
                 }
 
                 IEnumerable<TypeRestrictionEnumeration> enumerations = refParameterTypeRestriction.Enumerations.Cast<TypeRestrictionEnumeration>().Where(predicate);
@@ -348,8 +348,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.DebugExporters
             }
 
             // Climbs to an enclosing when so outer conditions are added to the same context list.
-            if (parentElement2.ParentNode?.Name == "when")
-                Sumtingwong(parentElement2, parameterInstanceRefsAsIEnumerable, contexts, parameter);
+            if (selectorElement.ParentNode?.Name == "when")
+                AddConditionContexts(selectorElement, parameterInstanceRefsAsIEnumerable, contexts, parameter);
         }
         #endregion
     }

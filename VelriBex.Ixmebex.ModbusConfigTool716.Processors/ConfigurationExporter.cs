@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 
+using VelriBex.Ixmebex.ModbusConfigTool716.Core;
 using VelriBex.Ixmebex.ModbusConfigTool716.Core.Extensions;
 using VelriBex.Ixmebex.ModbusConfigTool716.Processors.Devices;
 
@@ -280,22 +281,20 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors
         /// </param>
         private void CreateHeader(XmlDocument exportDocument)
         {
-            // The header names are literal strings equal to the ElementNames constants header,
-            // version, manufacturer and device_type.
-            XmlElement headerElement = (XmlElement)exportDocument.DocumentElement.AppendChild(exportDocument.CreateElement("header"));
+            XmlElement headerElement = (XmlElement)exportDocument.DocumentElement.AppendChild(exportDocument.CreateElement(ElementNames.Header));
 
             // The array holds name/value pairs, so its length must stay even or the i + 1 access
             // below goes out of range.
             string[] headerValues =
             {
-                "version", "1.0.0",
-                "manufacturer", "Evsario GmbH",
-                "device_type", DeviceService.Name
+                ElementNames.Version, Common.FileFormatVersions.Initial,
+                ElementNames.Manufacturer, Common.Manufacturer,
+                ElementNames.DeviceType, DeviceService.Name
             };
 
             for (int i = 0; i < headerValues.Length; i += 2)
             {
-                ((XmlElement)headerElement.AppendChild(exportDocument.CreateElement(headerValues[i]))).SetAttribute("value", headerValues[i + 1]);
+                ((XmlElement)headerElement.AppendChild(exportDocument.CreateElement(headerValues[i]))).SetAttribute(AttributeNames.Value, headerValues[i + 1]);
             }
         }
 

@@ -233,7 +233,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway886
                         if (indexElement != null)
                         {
                             // workaround for flat arrays
-                            if (parentNode.Name == "__array_item")
+                            if (parentNode.Name == Transformation.Common.ElementNames.ArrayItem)
                             {
                                 parentNode = parentNode.ParentNode;
                             }

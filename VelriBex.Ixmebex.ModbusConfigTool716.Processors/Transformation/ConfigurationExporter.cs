@@ -168,7 +168,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
         // Elements that are consecutive under the same parent go into one array element, which is
         // inserted before the first of them. A parent that already has the array name is reused.
         // oldElementParent records the parent before the element is moved.
-        foreach (XmlElement element in exportDocument.DocumentElement.SelectNodes(string.Format(System.Globalization.CultureInfo.InvariantCulture, "//{0}", setter.MappedElementName)).OfType<XmlElement>().ToList())
+        foreach (XmlElement element in exportDocument.DocumentElement.SelectNodes(string.Format(System.Globalization.CultureInfo.InvariantCulture, XPathSelectors.AllElementsWithName, setter.MappedElementName)).OfType<XmlElement>().ToList())
         {
           if (element.ParentNode != oldElementParent)
             arrayElement = null;
@@ -186,8 +186,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
           }
 
           arrayElement.AppendChild(element);
-          // The JSON writer turns an element whose first child is "__array_item" into an array.
-          element.Rename("__array_item");
+          // The JSON writer turns an element whose first child is an array item into an array.
+          element.Rename(Common.ElementNames.ArrayItem);
         }
       }
     }

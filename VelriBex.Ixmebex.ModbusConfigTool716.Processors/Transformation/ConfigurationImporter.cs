@@ -93,7 +93,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
             {
                 return;
             }
-            ReportProgressChanged("Mapping XML elements back...", null, InformationLevel.Default, 1);
+            ReportProgressChanged(ProgressMessages.MapElementsBack, null, InformationLevel.Default, 1);
             // Offset settings index and base index type carry state across elements in document
             // order, so a setter must precede the index and value elements that depend on it.
             int? offsetSettingsIndex = null;
@@ -240,10 +240,10 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
             {
                 return;
             }
-            ReportProgressChanged("Transforming arrays back to setter XML elements...", null, InformationLevel.Default, 1);
+            ReportProgressChanged(ProgressMessages.TransformArraysBackToSetterElements, null, InformationLevel.Default, 1);
             // Array items are renamed to their setter element name from the parent array's name,
             // and this must run before mapping because the mapping looks elements up by name.
-            XmlNode[] arrayItemElements = importDocument.DocumentElement.SelectNodes(string.Format(CultureInfo.InvariantCulture, "//{0}", "__array_item")).OfType<XmlNode>().ToArray();
+            XmlNode[] arrayItemElements = importDocument.DocumentElement.SelectNodes(string.Format(CultureInfo.InvariantCulture, Processor.XPathSelectors.AllElementsWithName, Common.ElementNames.ArrayItem)).OfType<XmlNode>().ToArray();
             foreach (XmlElement arrayItemElement in arrayItemElements)
             {
                 Mapping.Setter setterMapping = this.Mapping.GetSetter(arrayItemElement.ParentNode.Name, false);
@@ -263,10 +263,10 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
             // The back transformation reports within the first 5 percent; the range is widened to
             // 5 to 100 afterwards for the remaining import.
             this.ProgressPercentageRange = new[] { 0, 5 }; // 5% at time of method call
-            ReportProgressChanged("Transforming import back...", null, InformationLevel.Default, 0, 0);
+            ReportProgressChanged(ProgressMessages.StartTransformBack, null, InformationLevel.Default, 0, 0);
             TransformArraysBackToSetterElements(importDocument);
             MapElementsBack(importDocument);
-            ReportProgressChanged("Back transformation has been completed.", null, InformationLevel.Default, 0, 100);
+            ReportProgressChanged(ProgressMessages.TransformBackCompleted, null, InformationLevel.Default, 0, 100);
             this.ProgressPercentageRange = new[] { 5, 100 }; // 95% for the rest
         }
 

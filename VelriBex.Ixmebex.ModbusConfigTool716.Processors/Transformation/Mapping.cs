@@ -90,7 +90,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
             // When isMappedElementName is false, the name is treated as an array name and gets the
             // same "#" prefix used at load time.
             if (!isMappedElementName)
-                name = "#" + name;
+                name = SetterArrayNamePrefix + name;
             Setter setter;
             setter = setterMapping.GetValue(name, (Setter)null);
 
@@ -206,7 +206,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
                     // value 3 becomes key "#3". The "#" keeps numeric keys apart from mapped
                     // values, which are added unprefixed. A duplicate value or mapped value inside
                     // one Enumeration makes Add throw.
-                    enumeration.ItemMapping.Add("#" + enumerationItem.Value.ToString(CultureInfo.InvariantCulture), enumerationItem);
+                    enumeration.ItemMapping.Add(EnumerationItemValuePrefix + enumerationItem.Value.ToString(CultureInfo.InvariantCulture), enumerationItem);
                     enumeration.ItemMapping.Add(enumerationItem.MappedValue, enumerationItem);
                 }
 
@@ -252,7 +252,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
                 this.setterMapping.Add(setter.MappedElementName, setter);
 
                 if (string.IsNullOrEmpty(setter.ArrayName) == false)
-                    this.setterMapping.Add("#" + setter.ArrayName, setter);
+                    this.setterMapping.Add(SetterArrayNamePrefix + setter.ArrayName, setter);
             }
         }
 
@@ -480,7 +480,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
 
             public EnumerationItem GetItem(uint value)
             {
-                return ItemMapping.GetValue("#" + value.ToString(CultureInfo.InvariantCulture), null);
+                return ItemMapping.GetValue(EnumerationItemValuePrefix + value.ToString(CultureInfo.InvariantCulture), null);
             }
 
             public EnumerationItem GetItem(string mappedValue)

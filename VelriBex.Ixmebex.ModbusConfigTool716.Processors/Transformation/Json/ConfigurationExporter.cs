@@ -48,7 +48,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation.Json
     protected void WriteElementToJson(XmlElement element, JsonWriter writer)
     {
       // Write arrays
-      if (element.ChildNodes.Count > 0 && element.Attributes.Count == 0 && element.ChildNodes[0].Name == "__array_item")
+      if (element.ChildNodes.Count > 0 && element.Attributes.Count == 0 && element.ChildNodes[0].Name == Common.ElementNames.ArrayItem)
       {
         writer.WriteStartArray();
 

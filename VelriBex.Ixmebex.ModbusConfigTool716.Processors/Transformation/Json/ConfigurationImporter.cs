@@ -64,7 +64,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation.Json
                 // Objects and arrays without a property name are array items. They get the same
                 // marker name the exporter writes.
                 if (string.IsNullOrEmpty(propertyName))
-                  propertyName = "__array_item";
+                  propertyName = Common.ElementNames.ArrayItem;
 
                 element = (XmlElement)element.AppendChild(importDocument.CreateElement(propertyName));
                 propertyName = null;
@@ -75,7 +75,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation.Json
             else
             {
               // Plain values without a property name are array items, named like the objects above.
-              XmlElement valueElement = (XmlElement)element.AppendChild(importDocument.CreateElement(string.IsNullOrEmpty(propertyName) ? "__array_item" : propertyName));
+              XmlElement valueElement = (XmlElement)element.AppendChild(importDocument.CreateElement(string.IsNullOrEmpty(propertyName) ? Common.ElementNames.ArrayItem : propertyName));
               // Convert.ToString turns a JSON null into an empty value, and true into "True".
               // Derived importers may convert the value first.
               ConvertAndSetValueAttribute(valueElement, jsonReader.Value);

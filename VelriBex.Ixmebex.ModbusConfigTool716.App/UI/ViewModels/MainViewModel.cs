@@ -179,7 +179,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.App.UI.ViewModels
             logger?.InfoFormat("Importformat is {0}", UsedFileFormat);
             // The importer reads the editor text as UTF-8 bytes, so it imports whatever is in the
             // editor at that moment, including unsaved edits.
-            if (UsedFileFormat == ".wz886")
+            if (UsedFileFormat == Core.Common.FileFormatExtension886)
                 return new VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway886.ConfigurationImporter(new DeviceService(DataStore.Device), new MemoryStream(Encoding.UTF8.GetBytes(JsonConfiguration)), cancellationToken);
             else
                 return new VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway8861.ConfigurationImporter(new DeviceService(DataStore.Device), new MemoryStream(Encoding.UTF8.GetBytes(JsonConfiguration)), cancellationToken);
@@ -277,11 +277,11 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.App.UI.ViewModels
             catch (OperationCanceledException)
             {
                 // Cancellation is only logged; no message box is shown to the user.
-                logger?.Warn("Execution has been cancelled.");
+                logger?.Warn(InternalLogMessages.ExecutionCancelled);
             }
             catch (Exception ex)
             {
-                logger?.Error("An error occured while executing the process:", ex);
+                logger?.Error(InternalLogMessages.ProcessingError, ex);
 
                 string errorMessage = Strings.ProcessingError + Environment.NewLine;
                 // For ExecuteException the message also names the item path that caused the
@@ -334,7 +334,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.App.UI.ViewModels
             var saveFileDialog = new SaveFileDialog
             {
                 Filter = Strings.FileFilter,
-                DefaultExt = ".vx20mv", 
+                DefaultExt = Core.Common.FileFormatExtensionVx20MV, 
                 AddExtension = true,
                 CheckPathExists = true,
             };
@@ -352,7 +352,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.App.UI.ViewModels
             {
                 CheckFileExists = true,
                 CheckPathExists = true,
-                DefaultExt = ".vx20mv",
+                DefaultExt = Core.Common.FileFormatExtensionVx20MV,
                 Multiselect = false,
                 Filter = Strings.FileFilter,
             };
@@ -377,12 +377,12 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.App.UI.ViewModels
         {
             // EndsWith here is case-sensitive and culture-sensitive, so ".WZ886" matches nothing
             // and leaves the previous format in place. ".vx20mv" files count as the 8861 format.
-            if (fileName.EndsWith(".wz8861"))
-                UsedFileFormat = ".wz8861";
-            else if (fileName.EndsWith(".vx20mv"))
-                UsedFileFormat = ".wz8861";
-            else if (fileName.EndsWith(".wz886"))
-                UsedFileFormat = ".wz886";
+            if (fileName.EndsWith(Core.Common.FileFormatExtension8861))
+                UsedFileFormat = Core.Common.FileFormatExtension8861;
+            else if (fileName.EndsWith(Core.Common.FileFormatExtensionVx20MV))
+                UsedFileFormat = Core.Common.FileFormatExtension8861;
+            else if (fileName.EndsWith(Core.Common.FileFormatExtension886))
+                UsedFileFormat = Core.Common.FileFormatExtension886;
             else if (fileName.EndsWith(".json"))
             {
                 // Relies on the file text having already been loaded into jsonConfiguration, which
@@ -399,11 +399,11 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.App.UI.ViewModels
                     if (obj.Property("header") == null)
                         if (((obj.GetValue("general_settings") as JObject)?.Property("heartbeat")) == null || (((obj.GetValue("general_settings") as JObject)?.Property("heartbeat")).Value.Type == JTokenType.Null))
                         {
-                            UsedFileFormat = ".wz886";
+                            UsedFileFormat = Core.Common.FileFormatExtension886;
                             return;
                         }
 
-                    UsedFileFormat = ".wz8861";
+                    UsedFileFormat = Core.Common.FileFormatExtension8861;
                 }
 
             }

@@ -141,8 +141,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway886
                         // page.
                         page = this.CreateAndAddPage(pageIndex, new JArray(), dataPointPages);
                     }
-                    var st = slaveAddressType;
-                    var slaveAddressUsed = new JProperty("slave_address_used", st.GetValue("address_type").Value<string>().ToLower());
+                    var slaveAddressUsed = new JProperty("slave_address_used", slaveAddressType.GetValue("address_type").Value<string>().ToLower());
                     // New properties are each added right after the first page property, so the
                     // last added ends up first; the slave properties therefore appear in the
                     // reverse order of insertion.
@@ -150,13 +149,13 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway886
 
                     // self position and slave_address need to be flipped when 886.1 is returned
                     previousSibling.AddAfterSelf(slaveAddressUsed);
-                    int? slaveAddress = (int?)st.GetValue("slave_address")?.Value<int>();
+                    int? slaveAddress = slaveAddressType.GetValue("slave_address")?.Value<int>();
                     if (slaveAddress != null)
                     {
                         var slaveAddressNew = new JProperty("slave_address", slaveAddress);
                         previousSibling.AddAfterSelf(slaveAddressNew);
                     }
-                    string slaveDescription = st.GetValue("description")?.Value<string>();
+                    string slaveDescription = slaveAddressType.GetValue("description")?.Value<string>();
                     if (slaveDescription != null)
                     {
                         var previousSibling2 = new JProperty("slave_description", slaveDescription);

@@ -47,10 +47,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
 
       ReportProgressChanged(ProgressMessages.MapElements, null, InformationLevel.Default, 1);
 
-      BaseIndexType? baseIndexType;
-      int? offsetSettingsIndex;
-      baseIndexType = null;
-      offsetSettingsIndex = null;
+      BaseIndexType? baseIndexType = null;
+      int? offsetSettingsIndex = null;
       // ToList takes a snapshot because elements are moved, renamed and removed inside the loop.
       // Elements are visited in document order. A "set" element with offsetSettingsIndex sets the
       // current index and clears baseIndexType, and later "set" elements set baseIndexType. A

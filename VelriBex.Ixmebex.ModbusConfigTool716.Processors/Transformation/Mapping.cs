@@ -42,7 +42,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
 
         public Mapping(XmlDocument mappingDocument)
         {
-            ArgumentChecker.CheckNull((object)mappingDocument, "mappingDocument");
+            ArgumentChecker.CheckNull(mappingDocument, "mappingDocument");
 
             // The order matters. LoadValueMapping resolves EnumerationReference against
             // enumerationMapping, so LoadEnumerationMapping must run first.
@@ -73,14 +73,11 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
             // only setters whose element had that attribute, and passing none finds only setters
             // without it.
             if (baseIndexType != null)
-                key = string.Format(CultureInfo.InvariantCulture, $"{SetterMappingKeyFormats.OffsetSettingsIndexAndBaseIndexType}", offsetSettingsIndex, baseIndexType);
+                key = string.Format(CultureInfo.InvariantCulture, SetterMappingKeyFormats.OffsetSettingsIndexAndBaseIndexType, offsetSettingsIndex, baseIndexType);
             else
-                key = string.Format(CultureInfo.InvariantCulture, $"{SetterMappingKeyFormats.OffsetSettingsIndex}", offsetSettingsIndex);
+                key = string.Format(CultureInfo.InvariantCulture, SetterMappingKeyFormats.OffsetSettingsIndex, offsetSettingsIndex);
 
-            Setter setter;
-            setter = setterMapping.GetValue<string, Setter>(key, (Setter)null);
-
-            return setter;
+            return setterMapping.GetValue(key, null);
         }
 
         public Setter GetSetter(string name, bool isMappedElementName)
@@ -91,10 +88,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
             // same "#" prefix used at load time.
             if (!isMappedElementName)
                 name = SetterArrayNamePrefix + name;
-            Setter setter;
-            setter = setterMapping.GetValue(name, (Setter)null);
-
-            return setter;
+            return setterMapping.GetValue(name, null);
         }
 
         public Setter[] GetSettersWithArrayNames()
@@ -108,16 +102,12 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
         {
             // Several Values can share one key, and only the first after the specificity sort is
             // returned, whatever the context. The result is null if the key is absent.
-            Value value = valueMapping.GetValue(string.Format(CultureInfo.InvariantCulture, $"{ValueMappingKeyFormats.Index}", index), null)?[0];
-
-            return value;
+            return valueMapping.GetValue(string.Format(CultureInfo.InvariantCulture, ValueMappingKeyFormats.Index, index), null)?[0];
         }
 
         public Value GetValue(int offsetSettingsIndex, BaseIndexType baseIndexType, int relativeOffset)
         {
-            Value value = valueMapping.GetValue(string.Format(CultureInfo.InvariantCulture, $"{ValueMappingKeyFormats.OffsetSettingsIndexBaseIndexTypeAndRelativeOffset}", offsetSettingsIndex, baseIndexType, relativeOffset), null)?[0];
-
-            return value;
+            return valueMapping.GetValue(string.Format(CultureInfo.InvariantCulture, ValueMappingKeyFormats.OffsetSettingsIndexBaseIndexTypeAndRelativeOffset, offsetSettingsIndex, baseIndexType, relativeOffset), null)?[0];
         }
 
         public Value GetValue(string mappedElementName, IDictionary<string, string> context = null, int? offsetSettingsIndex = null)
@@ -130,7 +120,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
             // under their name alone.
             if (offsetSettingsIndex != null)
             {
-                key = string.Format(CultureInfo.InvariantCulture, $"{ValueMappingKeyFormats.OffsetSettingsIndexAndMappedElementName}", offsetSettingsIndex, mappedElementName);
+                key = string.Format(CultureInfo.InvariantCulture, ValueMappingKeyFormats.OffsetSettingsIndexAndMappedElementName, offsetSettingsIndex, mappedElementName);
             }
             else
             {
@@ -241,9 +231,9 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
 
                 string key;
                 if (setterElement.HasAttribute(AttributeNames.BaseIndexType))
-                    key = string.Format(CultureInfo.InvariantCulture, $"{SetterMappingKeyFormats.OffsetSettingsIndexAndBaseIndexType}", setter.OffsetSettingsIndex, setter.BaseIndexType);
+                    key = string.Format(CultureInfo.InvariantCulture, SetterMappingKeyFormats.OffsetSettingsIndexAndBaseIndexType, setter.OffsetSettingsIndex, setter.BaseIndexType);
                 else
-                    key = string.Format(CultureInfo.InvariantCulture, $"{SetterMappingKeyFormats.OffsetSettingsIndex}", setter.OffsetSettingsIndex);
+                    key = string.Format(CultureInfo.InvariantCulture, SetterMappingKeyFormats.OffsetSettingsIndex, setter.OffsetSettingsIndex);
 
                 // All setter keys share one dictionary: "#{index}" or "#{index}-{type}", the bare
                 // mapped name, and "#" plus the array name. Two of these keys colliding, for
@@ -309,7 +299,7 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
                         valueElement.GetAttributeValue(AttributeNames.MappedElementName),
                         referencedEnumeration,
                         accessType);
-                    key = string.Format(CultureInfo.InvariantCulture, $"{ValueMappingKeyFormats.Index}", value.Index);
+                    key = string.Format(CultureInfo.InvariantCulture, ValueMappingKeyFormats.Index, value.Index);
                     keyByName = value.MappedElementName;
                 }
                 else
@@ -323,8 +313,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
                         valueElement.GetAttributeValue(AttributeNames.MappedElementName),
                         referencedEnumeration);
 
-                    key = string.Format(CultureInfo.InvariantCulture, $"{ValueMappingKeyFormats.OffsetSettingsIndexBaseIndexTypeAndRelativeOffset}", value.OffsetSettingsIndex, value.BaseIndexType, value.RelativeOffset);
-                    keyByName = string.Format(CultureInfo.InvariantCulture, $"{ValueMappingKeyFormats.OffsetSettingsIndexAndMappedElementName}", value.OffsetSettingsIndex, value.MappedElementName);
+                    key = string.Format(CultureInfo.InvariantCulture, ValueMappingKeyFormats.OffsetSettingsIndexBaseIndexTypeAndRelativeOffset, value.OffsetSettingsIndex, value.BaseIndexType, value.RelativeOffset);
+                    keyByName = string.Format(CultureInfo.InvariantCulture, ValueMappingKeyFormats.OffsetSettingsIndexAndMappedElementName, value.OffsetSettingsIndex, value.MappedElementName);
                 }
 
                 AddToValueMapping(key, value);

@@ -158,8 +158,8 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.ModbusGateway886
                     string slaveDescription = slaveAddressType.GetValue("description")?.Value<string>();
                     if (slaveDescription != null)
                     {
-                        var previousSibling2 = new JProperty("slave_description", slaveDescription);
-                        previousSibling.AddAfterSelf(previousSibling2);
+                        var slaveDescriptionNew = new JProperty("slave_description", slaveDescription);
+                        previousSibling.AddAfterSelf(slaveDescriptionNew);
                     }
                 }
                 json.Remove("slave_address_types");

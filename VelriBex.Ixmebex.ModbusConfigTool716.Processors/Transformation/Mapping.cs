@@ -359,23 +359,23 @@ namespace VelriBex.Ixmebex.ModbusConfigTool716.Processors.Transformation
             this.renamePathMapping = new Dictionary<string, RenameConfig>();
             // A RenamePath is kept only when its XPath selects a node. The JPath is the dictionary
             // key, so a duplicate JPath throws. JPath and XPath attributes must both be present.
-            foreach (XmlElement path in mappingDocument.SelectNodes("//RenamePaths/RenamePath"))
+            foreach (XmlElement renamePathElement in mappingDocument.SelectNodes("//RenamePaths/RenamePath"))
             {
-                string pair = path.Attributes["JPath"].Value;
-                string idReference = path.Attributes["XPath"].Value;
-                string whereExpression = path.GetElementsByTagName("Where")
-                                             .Cast<XmlElement>()
-                                             .FirstOrDefault()?
-                                             .InnerText
-                                             .Trim('\n', '\r');
-                XmlNode innerNode = mappingDocument.SelectSingleNode(idReference);
+                string jPath = renamePathElement.Attributes["JPath"].Value;
+                string xPath = renamePathElement.Attributes["XPath"].Value;
+                string whereExpression = renamePathElement.GetElementsByTagName("Where")
+                                                          .Cast<XmlElement>()
+                                                          .FirstOrDefault()?
+                                                          .InnerText
+                                                          .Trim('\n', '\r');
+                XmlNode innerNode = mappingDocument.SelectSingleNode(xPath);
                 if (innerNode != null)
                 {
                     // The selected node must have a MappedElementName attribute, or this
                     // dereference throws.
-                    RenameConfig r = new RenameConfig(innerNode.Attributes["MappedElementName"].Value,
-                                                      whereExpression);
-                    this.renamePathMapping.Add(pair, r);
+                    RenameConfig renameConfig = new RenameConfig(innerNode.Attributes["MappedElementName"].Value,
+                                                                 whereExpression);
+                    this.renamePathMapping.Add(jPath, renameConfig);
                 }
             }
         }
